@@ -94,28 +94,28 @@ namespace KeysightManager.Services
 
             #endregion
 
-            try
+            if (descriptor.Enabled)
             {
-                if (descriptor.Enabled)
+                // Opening runs on a background thread, so this method returns before the
+                // connection is made; measurements fail in ValidateDevice until IsConnected
+                // becomes true. A failed open is reported from that thread.
+                _thread = new Thread(() =>
                 {
-                    // Opening runs on a background thread, so this method returns before the
-                    // connection is made; measurements fail in ValidateDevice until IsConnected
-                    // becomes true.
-                    _thread = new Thread(() =>
+                    try
                     {
                         keysight.Open(descriptor.Connection.SerialNumber, 10, true);
-                    });
-                    _thread.Start();
-                    // Raised right after the thread starts, before the open has finished.
-                    OnDeviceConnected?.Invoke(this, new DeviceOpenedEventArgs(keysight));
-                }
-            }
-            catch (Exception ex)
-            {
-                OnDeviceOpenError?.Invoke(this, new DeviceErrorEventArgs("Keysight open device error", ex, null));
-                Log.Error(ex,
-                    "Could not open multimeter with SN: '{SerialNumber}'.",
-                    descriptor.Connection.SerialNumber);
+                    }
+                    catch (Exception ex)
+                    {
+                        OnDeviceOpenError?.Invoke(this, new DeviceErrorEventArgs("Keysight open device error", ex, null));
+                        Log.Error(ex,
+                            "Could not open multimeter with SN: '{SerialNumber}'.",
+                            descriptor.Connection.SerialNumber);
+                    }
+                });
+                _thread.Start();
+                // Raised right after the thread starts, before the open has finished.
+                OnDeviceConnected?.Invoke(this, new DeviceOpenedEventArgs(keysight));
             }
             // A disabled descriptor still returns a device object, which is never opened and so
             // never reports connected.
