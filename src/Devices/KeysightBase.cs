@@ -41,11 +41,11 @@ public abstract class KeysightBase : Device, IKeysight
     /// <param name="valueMeasured">The recently obtained measure in Voltage or Current.</param>
     private static void ValidateMeasure(double valueMeasured)
     {
-        // Readings near 9.9E+37 are the instrument's overload value. Any reading from 9.89E+37 to
-        // 9.91E+37 inclusive is treated as out of range.
+        // Readings near +9.9E+37 or -9.9E+37 are the instrument's overload value. Any reading whose
+        // magnitude is from 9.89E+37 to 9.91E+37 inclusive is treated as out of range.
         const double highMeasureRange = 9.91E+37; // Values are out of range when they are near 9.9E+37 as limiting value.
         const double lowMeasureRange = 9.89E+37; // Act conservative and set the lower value at 9.89E+37 instead.
-        if (highMeasureRange >= valueMeasured && valueMeasured >= lowMeasureRange)
+        if (highMeasureRange >= Math.Abs(valueMeasured) && Math.Abs(valueMeasured) >= lowMeasureRange)
             throw new ArgumentOutOfRangeException(nameof(valueMeasured), "Measure is out of range, select a proper scale to the measure.");
     }
 
@@ -165,10 +165,16 @@ public abstract class KeysightBase : Device, IKeysight
         {
             return;
         }
-        Clear();
-
-        CloseConnection();
-        IsConnected = false;
+        try
+        {
+            Clear();
+        }
+        finally
+        {
+            // A failed reset still closes the session.
+            CloseConnection();
+            IsConnected = false;
+        }
     }
 
     /// <summary>Resets and clears the status of the device</summary>
@@ -310,8 +316,8 @@ public abstract class KeysightBase : Device, IKeysight
             if (_lastConfigCommandSet != null && string.Compare(_lastConfigCommandSet, configCmdSet, StringComparison.OrdinalIgnoreCase) != 0)
             {
                 Log.Debug("Setting new DMM config: {Config}", configCmdSet);
-                _lastConfigCommandSet = configCmdSet;
                 WriteCommand(configCmdSet);
+                _lastConfigCommandSet = configCmdSet;
             }
             return PerformMeasure(vParams.Averages, vParams.AverageTimeMs, vParams.GetMaxValue);
         }
@@ -382,7 +388,7 @@ public abstract class KeysightBase : Device, IKeysight
                 // instead of throwing.
                 return value <= 10 && value >= 0;
             }
-            catch (ArgumentOutOfRangeException aze)
+            catch (ArgumentOutOfRangeException aze) when (aze.ParamName == "valueMeasured")
             {
                 Log.Warning("MeasureContinuity ex: {Message}", aze.Message);
                 return false;

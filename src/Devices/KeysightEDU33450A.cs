@@ -39,8 +39,8 @@ public class KeysightEDU33450A : KeysightBase
             // measurement the cache is empty, so the next call always writes.
             if (_lastConfigCommandSet != null && string.Compare(_lastConfigCommandSet, configCmdSet, StringComparison.OrdinalIgnoreCase) != 0)
             {
-                _lastConfigCommandSet = configCmdSet;
                 WriteCommand(configCmdSet);
+                _lastConfigCommandSet = configCmdSet;
             }
             return PerformMeasure(vParams.Averages, vParams.AverageTimeMs, vParams.GetMaxValue);
         }

@@ -97,9 +97,9 @@ public class StepTests
     }
 
     [Fact]
-    public void Overload_FailsANumericStepWithTheOutOfRangeMessage_AndAutoRangeStillGoesOff()
+    public void Overload_OfEitherSign_FailsANumericStepWithTheOutOfRangeMessage_AndAutoRangeStillGoesOff()
     {
-        using var bench = new Bench("U2741A");
+        using var bench = new Bench("U2741A", "CONF:VOLT:DC=-9.9E37");
 
         var voltage = bench.Run("KS Measure Voltage DC", Limits + "1");
         var frequency = bench.Run("KS Measure Frequency", "MinValue=990;MaxValue=1010;Averages=1");
