@@ -158,9 +158,16 @@ namespace KeysightManager.Tests
                 lock (keysight.KeysightLockService.LockObject)
                 {
                     muxController?.Connect(muxContext);
-                    // Device index 0: steps always use the first device in the service collection.
-                    bool continuity = keysight.MeasureContinuity(0, averages);
-                    muxController?.Disconnect(muxContext);
+                    bool continuity;
+                    try
+                    {
+                        // Device index 0: steps always use the first device in the service collection.
+                        continuity = keysight.MeasureContinuity(0, averages);
+                    }
+                    finally
+                    {
+                        muxController?.Disconnect(muxContext);
+                    }
 
                     return StepExecutionResult.CreateAutoResult(
                         continuity == expectedContinuity,
@@ -193,12 +200,18 @@ namespace KeysightManager.Tests
                 {
                     muxController?.Connect(muxContext);
 
-                    // The scale is resolved inside the lock after Connect, so a scale that fails
-                    // to parse throws while the route is connected.
-                    ResistanceScale resistanceScale = GetResistanceScale(scale);
-                    double measure = keysight.MeasureResistance(0, resistanceScale, averages);
-
-                    muxController?.Disconnect(muxContext);
+                    double measure;
+                    try
+                    {
+                        // The scale is resolved inside the lock after Connect, so a scale that fails
+                        // to parse throws while the route is connected; the finally releases it.
+                        ResistanceScale resistanceScale = GetResistanceScale(scale);
+                        measure = keysight.MeasureResistance(0, resistanceScale, averages);
+                    }
+                    finally
+                    {
+                        muxController?.Disconnect(muxContext);
+                    }
 
                     // The resistance value is saved whether or not it passed, and a null
                     // VariableManager is not tolerated here.
@@ -257,19 +270,25 @@ namespace KeysightManager.Tests
                 {
                     muxController?.Connect(muxContext);
 
-                    var parameters = CreateSampledVoltageParameters(
-                        scale,
-                        averages,
-                        voltageResolution,
-                        getMaxValue,
-                        averageTimeMs,
-                        resolution);
+                    double measure;
+                    try
+                    {
+                        var parameters = CreateSampledVoltageParameters(
+                            scale,
+                            averages,
+                            voltageResolution,
+                            getMaxValue,
+                            averageTimeMs,
+                            resolution);
 
-                    double voltage = keysight.MeasureVoltageDC(0, parameters);
-                    // E.g. 0.05 V across a 0.1 Ohm shunt gives 0.5 A.
-                    double measure = voltage / shunt;
-
-                    muxController?.Disconnect(muxContext);
+                        double voltage = keysight.MeasureVoltageDC(0, parameters);
+                        // E.g. 0.05 V across a 0.1 Ohm shunt gives 0.5 A.
+                        measure = voltage / shunt;
+                    }
+                    finally
+                    {
+                        muxController?.Disconnect(muxContext);
+                    }
 
                     bool passed = RangeUtils.IsInRange(measure, min, max);
                     // Only a passing value is saved, so a later step reading the variable sees the
@@ -315,17 +334,23 @@ namespace KeysightManager.Tests
                 {
                     muxController?.Connect(muxContext);
 
-                    var parameters = CreateSampledVoltageParameters(
-                        scale,
-                        averages,
-                        voltageResolution,
-                        getMaxValue,
-                        averageTimeMs,
-                        resolution);
+                    double measure;
+                    try
+                    {
+                        var parameters = CreateSampledVoltageParameters(
+                            scale,
+                            averages,
+                            voltageResolution,
+                            getMaxValue,
+                            averageTimeMs,
+                            resolution);
 
-                    double measure = keysight.MeasureVoltageDC(0, parameters);
-
-                    muxController?.Disconnect(muxContext);
+                        measure = keysight.MeasureVoltageDC(0, parameters);
+                    }
+                    finally
+                    {
+                        muxController?.Disconnect(muxContext);
+                    }
 
                     bool passed = RangeUtils.IsInRange(measure, min, max);
                     SaveVariable(variable, measure, passed, true);
@@ -370,10 +395,16 @@ namespace KeysightManager.Tests
                 {
                     muxController?.Connect(muxContext);
 
-                    var parameters = CreateVoltageParameters(scale, averages, voltageResolution, resolution);
-                    double measure = keysight.MeasureVoltageAC(0, parameters);
-
-                    muxController?.Disconnect(muxContext);
+                    double measure;
+                    try
+                    {
+                        var parameters = CreateVoltageParameters(scale, averages, voltageResolution, resolution);
+                        measure = keysight.MeasureVoltageAC(0, parameters);
+                    }
+                    finally
+                    {
+                        muxController?.Disconnect(muxContext);
+                    }
 
                     bool passed = RangeUtils.IsInRange(measure, min, max);
                     SaveVariable(variable, measure, passed, true);
@@ -415,12 +446,19 @@ namespace KeysightManager.Tests
                 {
                     muxController?.Connect(muxContext);
 
-                    var parameters = CreateVoltageParameters(scale, averages, voltageResolution, resolution);
-                    parameters.AverageTimeMs = 0;
-                    parameters.GetMaxValue = false;
+                    double measure;
+                    try
+                    {
+                        var parameters = CreateVoltageParameters(scale, averages, voltageResolution, resolution);
+                        parameters.AverageTimeMs = 0;
+                        parameters.GetMaxValue = false;
 
-                    double measure = keysight.MeasureVoltageDC(0, parameters);
-                    muxController?.Disconnect(muxContext);
+                        measure = keysight.MeasureVoltageDC(0, parameters);
+                    }
+                    finally
+                    {
+                        muxController?.Disconnect(muxContext);
+                    }
 
                     bool passed = RangeUtils.IsInRange(measure, min, max);
                     // Unlike the other numeric steps, a null VariableManager makes this save throw
@@ -461,10 +499,16 @@ namespace KeysightManager.Tests
                 {
                     muxController?.Connect(muxContext);
 
-                    FrequencyScale frequencyScale = GetFrequencyScale(scale);
-                    double measure = keysight.MeasureFrequency(0, frequencyScale, averages);
-
-                    muxController?.Disconnect(muxContext);
+                    double measure;
+                    try
+                    {
+                        FrequencyScale frequencyScale = GetFrequencyScale(scale);
+                        measure = keysight.MeasureFrequency(0, frequencyScale, averages);
+                    }
+                    finally
+                    {
+                        muxController?.Disconnect(muxContext);
+                    }
 
                     bool passed = RangeUtils.IsInRange(measure, min, max);
                     SaveVariable(variable, measure, passed, true);

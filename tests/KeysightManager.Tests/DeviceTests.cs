@@ -117,6 +117,20 @@ public class DeviceTests
     }
 
     [Fact]
+    public void Mux_OpensTheRelayAgainWhenAnyStepFailsAfterRouting()
+    {
+        using var bench = new Bench(pointsNowhere: true, mux: true);
+
+        foreach (var registration in bench.Methods.GetTestMethodRegistrations())
+        {
+            var result = registration.Method(Bench.Input("MinValue=0;MaxValue=1;Averages=1;ShuntValue=1;Continuity=true;" + Bench.Route));
+            Assert.Equal((StepExecutionStatus.Failed, "Keysight at index 0 is not connected."), (result.Status, result.Message));
+        }
+
+        Assert.Equal(7, bench.Switched.Count(line => line == "Owl 2: open all relays"));
+    }
+
+    [Fact]
     public void Mux_DisconnectWithoutConnectThrows()
     {
         var mux = new OwlMuxController(() => new AquariusService());
