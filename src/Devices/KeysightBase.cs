@@ -388,9 +388,9 @@ public abstract class KeysightBase : Device, IKeysight
                 // instead of throwing.
                 return value <= 10 && value >= 0;
             }
-            catch (ArgumentOutOfRangeException aze) when (aze.ParamName == "valueMeasured")
+            catch (ArgumentOutOfRangeException ex) when (ex.ParamName == "valueMeasured")
             {
-                Log.Warning("MeasureContinuity ex: {Message}", aze.Message);
+                Log.Warning("MeasureContinuity ex: {Message}", ex.Message);
                 return false;
             }
         }

@@ -32,8 +32,8 @@ namespace KeysightManager.Interfaces
         /// </summary>
         /// <param name="keyID">Configured key identifier for the instrument.</param>
         /// <param name="terminationCharacter">VISA termination character applied to the instrument session.</param>
-        /// <param name="terminationCharactedEnabled">Indicates whether VISA termination-character mode should be enabled.</param>
-        void Open(string keyID, byte terminationCharacter, bool terminationCharactedEnabled);
+        /// <param name="terminationCharacterEnabled">Indicates whether VISA termination-character mode should be enabled.</param>
+        void Open(string keyID, byte terminationCharacter, bool terminationCharacterEnabled);
 
         /// <summary>
         /// Closes the instrument connection and releases the associated VISA resources.
