@@ -6,6 +6,7 @@ using IDEA.TestExecutive.Core.Models;
 using IDEA.TestExecutive.Core.Models.Tests;
 using IDEA.TestExecutive.DB.Models;
 using IDEA.Utilities;
+using KeysightManager.Devices;
 using KeysightManager.Enums;
 using KeysightManager.Helpers;
 using KeysightManager.Interfaces;
@@ -251,7 +252,7 @@ namespace KeysightManager.Tests
                 uint averages = paramList.GetStepParameterValue<uint>("Averages", true);
                 double voltageResolution = paramList.GetStepParameterValueOrDefault<double>(
                     "Voltage Resolution",
-                    0.1);
+                    KeysightBase.VoltageResolution);
                 // Rejected before any routing, as dividing by zero would give Infinity or NaN
                 // instead of a reading.
                 if (shunt == 0)
@@ -306,7 +307,7 @@ namespace KeysightManager.Tests
 
         /// <summary>
         /// DC voltage with optional max-value capture and averaging time; the voltage resolution
-        /// defaults to 0.1 when not given.
+        /// defaults to KeysightBase.VoltageResolution when not given.
         /// </summary>
         public StepExecutionResult KSMeasureVoltageDC(StepExecutionInput paramList)
         {
@@ -321,7 +322,7 @@ namespace KeysightManager.Tests
                 uint averages = paramList.GetStepParameterValue<uint>("Averages", true);
                 double voltageResolution = paramList.GetStepParameterValueOrDefault<double>(
                     "Voltage Resolution",
-                    0.1);
+                    KeysightBase.VoltageResolution);
 
                 StepParameter variable = paramList.GetStepParameter("Save to Variable", false);
                 StepParameter getMaxValue = paramList.GetStepParameter("Use Max Value", false);
@@ -384,7 +385,7 @@ namespace KeysightManager.Tests
                 uint averages = paramList.GetStepParameterValue<uint>("Averages", true);
                 double voltageResolution = paramList.GetStepParameterValueOrDefault<double>(
                     "Voltage Resolution",
-                    0.1);
+                    KeysightBase.VoltageResolution);
 
                 StepParameter variable = paramList.GetStepParameter("Save to Variable", false);
                 StepParameter resolution = paramList.GetStepParameter("Resolution", false);
@@ -435,7 +436,7 @@ namespace KeysightManager.Tests
                 uint averages = paramList.GetStepParameterValue<uint>("Averages", true);
                 double voltageResolution = paramList.GetStepParameterValueOrDefault<double>(
                     "Voltage Resolution",
-                    0.1);
+                    KeysightBase.VoltageResolution);
 
                 StepParameter variable = paramList.GetStepParameter("Save to Variable", false);
                 StepParameter resolution = paramList.GetStepParameter("Resolution", false);
