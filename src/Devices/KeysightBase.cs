@@ -466,8 +466,7 @@ public abstract class KeysightBase : Device, IKeysight
 
             try
             {
-                var value = PerformMeasure(averages);
-                return value;
+                return PerformMeasure(averages);
             }
             finally
             {
